@@ -23,8 +23,9 @@ namespace Example
 		{
 			#region P2P
 			IntPtr alice = P2P.Create(), bob = P2P.Create();
-			foreach (var (h, me, peer) in new[] { (alice, "Alice", "Bob"), (bob, "Bob", "Alice") })
+			foreach (var (h, me, peer, port) in new[] { (alice, "Alice", "Bob", 5001), (bob, "Bob", "Alice", 5002) })
 			{
+				P2P.SetUDPPort(h, port);
 				P2P.SetMyName(h, me);
 				P2P.SetPeerName(h, peer);
 				P2P.RegisterStateChangeEvent(h, onState);

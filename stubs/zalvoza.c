@@ -7,6 +7,7 @@
  * Built by Directory.Build.targets with gcc -shared -fPIC -pthread.
  */
 #include <arpa/inet.h>
+#include <errno.h>
 #include <net/if.h>
 #include <ifaddrs.h>
 #include <linux/if_packet.h>
@@ -350,6 +351,7 @@ void P2P_Destroy(p2p_t *p)
 {
 	stat_t *s;
 
+	/* its events are not raised any more: clear the callbacks, which end the struct */
 	memset(&p->upnp, 0, sizeof *p - offsetof(p2p_t, upnp));
 	p->h.statechange = NULL;
 	P2P_Stop(p);
@@ -420,13 +422,21 @@ int P2P_Link(p2p_t *p, const char *peerXML)
 
 /* #region Traffic */
 
-/** Counts n bytes sent by p and received by its peer on chanid. */
-static stat_t *stat_of(p2p_t *p, int chanid)
+/** The counts of chanid, or NULL when it has none; the lock is held. */
+static stat_t *find_stat(p2p_t *p, int chanid)
 {
 	stat_t *s;
 
 	for (s = p->stats; s && s->chanid != chanid; s = s->next)
 		;
+	return s;
+}
+
+/** The counts of chanid, made when it has none; the lock is held. */
+static stat_t *stat_of(p2p_t *p, int chanid)
+{
+	stat_t *s = find_stat(p, chanid);
+
 	if (!s) {
 		s = calloc(1, sizeof *s);
 		s->chanid = chanid;
@@ -437,6 +447,7 @@ static stat_t *stat_of(p2p_t *p, int chanid)
 	return s;
 }
 
+/** Counts n bytes sent by p and received by its peer on chanid. */
 static void transfer(p2p_t *p, int chanid, int64_t n)
 {
 	LOCK;
@@ -495,12 +506,15 @@ float P2P_Bandwidth(p2p_t *p, int chanid)
 {
 	struct timespec now;
 	double seconds;
+	float rate = 0;
 
 	LOCK;
-	stat_t *s = stat_of(p, chanid);
+	stat_t *s = find_stat(p, chanid);
 	clock_gettime(CLOCK_MONOTONIC, &now);
-	seconds = now.tv_sec - s->since.tv_sec + (now.tv_nsec - s->since.tv_nsec) / 1e9;
-	float rate = (s->sent + s->received) / (seconds > 1e-6 ? seconds : 1e-6);
+	if (s) {
+		seconds = now.tv_sec - s->since.tv_sec + (now.tv_nsec - s->since.tv_nsec) / 1e9;
+		rate = (s->sent + s->received) / (seconds > 1e-6 ? seconds : 1e-6);
+	}
 	UNLOCK;
 	return rate;
 }
@@ -648,7 +662,12 @@ static void pipe_both(int a, int b)
 	ssize_t n, sent, m;
 	int i;
 
-	while (poll(fds, 2, -1) > 0)
+	for (;;) {
+		if (poll(fds, 2, -1) < 0) {
+			if (errno == EINTR)
+				continue;
+			return;
+		}
 		for (i = 0; i < 2; i++)
 			if (fds[i].revents) {
 				if ((n = read(fds[i].fd, block, sizeof block)) <= 0)
@@ -657,6 +676,7 @@ static void pipe_both(int a, int b)
 					if ((m = send(fds[1 - i].fd, block + sent, n - sent, MSG_NOSIGNAL)) <= 0)
 						return;
 			}
+	}
 }
 
 /** Ends a user's connections; the lock is held. */

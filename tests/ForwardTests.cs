@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 using zalvoZa;
@@ -38,17 +39,23 @@ namespace Tests
 
 			using (var client = new TcpClient())
 			{
-				await client.ConnectAsync(IPAddress.Loopback, listenPort);
-				using TcpClient served = await echo.AcceptTcpClientAsync();
+				var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5)).Token;
+				await client.ConnectAsync(IPAddress.Loopback, listenPort, timeout);
+				using TcpClient served = await echo.AcceptTcpClientAsync(timeout);
 				var buffer = new byte[5];
-				await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("hello"));
-				await served.GetStream().ReadExactlyAsync(buffer);
-				await served.GetStream().WriteAsync(buffer);
-				await client.GetStream().ReadExactlyAsync(buffer);
+				await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("hello"), timeout);
+				await served.GetStream().ReadExactlyAsync(buffer, timeout);
+				await served.GetStream().WriteAsync(buffer, timeout);
+				await client.GetStream().ReadExactlyAsync(buffer, timeout);
 				Assert.Equal("hello", Encoding.ASCII.GetString(buffer));
+				Assert.True(pair.Has(listener + " userconnected 2"));
+				if (!local)
+				{
+					P2P.ForwardUser_Disconnect(pair.User);
+					Assert.Equal(0, await client.GetStream().ReadAsync(buffer, timeout));
+				}
 			}
 			pair.WaitFor(listener + " userdisconnected 2 No error");
-			Assert.True(pair.Has(listener + " userconnected 2"));
 			echo.Stop();
 
 			Assert.Equal(0, P2P.StopForward(pair.A, 2));

@@ -19,6 +19,7 @@ namespace Tests
 		public IntPtr A = P2P.Create(), B = P2P.Create();
 		public readonly List<string> Events = new List<string>();
 		public string PeerXML = "";
+		public IntPtr User;
 		/// <summary>What FileSend, FileReceive, ForwardOpen and UserConnected answer.</summary>
 		public bool Accept = true;
 		readonly P2P.StateChangeEvent onState;
@@ -57,7 +58,7 @@ namespace Tests
 			onFileDone = (h, chanid, errorno) => Add(h, $"filedone {chanid} {ErrorText(errorno)}");
 			onForwardOpen = (h, id, type, laddr, lport, raddr, rport) => Add(h, $"forwardopen {id} {(P2P.ForwardTypes)type} {laddr} {lport} {raddr} {rport}", Accept);
 			onForwardClose = (h, id, errorno) => Add(h, $"forwardclose {id} {ErrorText(errorno)}");
-			onUserConnected = (h, id, chanid, user) => Add(h, $"userconnected {id}", Accept);
+			onUserConnected = (h, id, chanid, user) => { User = user; return Add(h, $"userconnected {id}", Accept); };
 			onUserDisconnected = (h, id, chanid, user, errorno) => Add(h, $"userdisconnected {id} {ErrorText(errorno)}");
 			foreach (var (h, me, peer) in new[] { (A, name + "A", name + "B"), (B, name + "B", name + "A") })
 			{

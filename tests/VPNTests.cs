@@ -55,8 +55,8 @@ namespace Tests
 		[Fact]
 		public void TwoSessionsConnectOverLinkedP2PSessions()
 		{
-			int loopback = NetworkInterface.LoopbackInterfaceIndex;
-			Assert.Equal(0, VPN.SetAdapter(office, loopback));
+			Assert.Equal("No such network adapter", Pair.ErrorText(VPN.SetAdapter(office, int.MaxValue)));
+			Assert.Equal(0, VPN.SetAdapter(office, NetworkInterface.LoopbackInterfaceIndex));
 			Start("connect");
 			Assert.Equal((int)P2P.States.StateSearching, VPN.GetState(office));
 			Assert.Equal(0, VPN.Search(home, "connectOffice", "secret", false));
@@ -106,12 +106,6 @@ namespace Tests
 			Assert.Contains("office disconnected True No error", events);
 			Assert.Equal((int)P2P.States.StateStopped, VPN.GetState(home));
 			Assert.Equal((int)P2P.States.StateSearching, VPN.GetState(office));
-		}
-
-		[Fact]
-		public void SetAdapterNeedsAnInterfaceOfThisMachine()
-		{
-			Assert.Equal("No such network adapter", Pair.ErrorText(VPN.SetAdapter(home, int.MaxValue)));
 		}
 
 		public void Dispose()
