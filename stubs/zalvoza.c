@@ -283,10 +283,16 @@ static p2p_t *find_p2p(p2p_t *p, const char *name)
 	return NULL;
 }
 
-static void link_done(p2p_t *p, p2p_t *other)
+/** The port of p's peer that the link uses. */
+static int peer_port(p2p_t *p)
+{
+	return p->conntype == CONN_UDP ? p->peer->udpport : p->peer->tcpport;
+}
+
+static void link_done(p2p_t *p)
 {
 	if (p->linkdone)
-		p->linkdone(p, "127.0.0.1", p->conntype == CONN_UDP ? other->udpport : other->tcpport, E_NONE);
+		p->linkdone(p, "127.0.0.1", peer_port(p), E_NONE);
 }
 
 static void p2p_join(p2p_t *a, p2p_t *b)
@@ -298,8 +304,8 @@ static void p2p_join(p2p_t *a, p2p_t *b)
 	UNLOCK;
 	set_state(&a->h, CONNECTED);
 	set_state(&b->h, CONNECTED);
-	link_done(a, b);
-	link_done(b, a);
+	link_done(a);
+	link_done(b);
 }
 
 static void forward_close(forward_t *f);
@@ -883,9 +889,9 @@ static int vpn_meet(vpn_t *v, vpn_t *o)
 		return 0;
 	}
 	if (v->connected)
-		v->connected(v, a, "127.0.0.1", a->conntype == CONN_UDP ? b->udpport : b->tcpport);
+		v->connected(v, a, "127.0.0.1", peer_port(a));
 	if (o->connected)
-		o->connected(o, b, "127.0.0.1", b->conntype == CONN_UDP ? a->udpport : a->tcpport);
+		o->connected(o, b, "127.0.0.1", peer_port(b));
 	vpn_settle(v);
 	vpn_settle(o);
 	return 1;
