@@ -553,6 +553,7 @@ int P2P_SendFile(p2p_t *p, int chanid, const char *localfilename, const char *re
 	FILE *in, *out = NULL;
 	int64_t size, position = 0;
 	size_t n;
+	int err;
 
 	if (!q)
 		return E_NOTCONNECTED;
@@ -560,15 +561,12 @@ int P2P_SendFile(p2p_t *p, int chanid, const char *localfilename, const char *re
 		return E_READ;
 	fseeko(in, 0, SEEK_END);
 	size = ftello(in);
-	if ((p->filesend && !p->filesend(p, chanid, localfilename, size))
-		|| (q->filereceive && !q->filereceive(q, chanid, remotefilename, size))) {
+	err = (p->filesend && !p->filesend(p, chanid, localfilename, size))
+		|| (q->filereceive && !q->filereceive(q, chanid, remotefilename, size)) ? E_REFUSED
+		: !(out = fopen(remotefilename, doresume ? "ab" : "wb")) ? E_WRITE : E_NONE;
+	if (err) {
 		fclose(in);
-		file_done(p, chanid, E_REFUSED);
-		return E_NONE;
-	}
-	if (!(out = fopen(remotefilename, doresume ? "ab" : "wb"))) {
-		fclose(in);
-		file_done(p, chanid, E_WRITE);
+		file_done(p, chanid, err);
 		return E_NONE;
 	}
 	if (doresume) {
@@ -615,11 +613,12 @@ static void peer_adapter(p2p_t *p, int family, char *buffer)
 		return;
 	for (i = all; i; i = i->ifa_next)
 		if (i->ifa_addr && i->ifa_addr->sa_family == family && !strcmp(i->ifa_name, p->peer->h.adapter)) {
-			mac = ((struct sockaddr_ll *)i->ifa_addr)->sll_addr;
 			if (family == AF_INET)
 				inet_ntop(AF_INET, &((struct sockaddr_in *)i->ifa_addr)->sin_addr, buffer, INET_ADDRSTRLEN);
-			else
+			else {
+				mac = ((struct sockaddr_ll *)i->ifa_addr)->sll_addr;
 				sprintf(buffer, "%02x:%02x:%02x:%02x:%02x:%02x", mac[0], mac[1], mac[2], mac[3], mac[4], mac[5]);
+			}
 			break;
 		}
 	freeifaddrs(all);
