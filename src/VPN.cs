@@ -118,9 +118,8 @@ namespace zalvoZa
 		public delegate void StateChangeEvent(IntPtr Handle, int state);
 
 		/// <summary>
-		/// The bool return value is marshalled as a 4-byte BOOL. The names suggest it accepts or
-		/// rejects the connecting peer, but the shown code does not confirm this. Both strings are
-		/// marshalled as ANSI by default.
+		/// Return true to accept the connecting peer, false to refuse it. The bool return value is
+		/// marshalled as a 4-byte BOOL. Both strings are marshalled as ANSI by default.
 		/// </summary>
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		public delegate bool PeerConnectingEvent(IntPtr Handle, IntPtr p2pHandle, String peerName, String peerAddrs);
