@@ -24,12 +24,12 @@ namespace zalvoZa
 
         // Enumerations
 
+        /// <summary>
+        /// The integer values must match the numbers returned by GetState and passed to
+        /// StateChangeEvent, which are cast to this enum. Renumbering breaks that mapping.
+        /// </summary>
         public enum States
         {
-            /// <summary>
-            /// The integer values must match the numbers returned by GetState and passed to
-            /// StateChangeEvent, which are cast to this enum. Renumbering breaks that mapping.
-            /// </summary>
             StateStopped = 0,
             StateStarted = 1,
             StateSearching = 2,
