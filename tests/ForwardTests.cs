@@ -10,7 +10,7 @@ using zalvoZa;
 namespace Tests
 {
 	/// <summary>
-	/// P2P job 10 of shared/jobs.md: port forwards over TCP, on loopback ports that the test takes free.
+	/// P2P port forwards over TCP, on loopback ports that the test takes free.
 	/// </summary>
 	public class ForwardTests
 	{

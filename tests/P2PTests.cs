@@ -8,7 +8,8 @@ using zalvoZa;
 namespace Tests
 {
 	/// <summary>
-	/// P2P jobs 1 to 9 and 11 of shared/jobs.md, through the wrapper's calls as a caller makes them.
+	/// P2P sessions, settings, search, link, ping, text, data, files, bandwidth and adapters,
+	/// through the wrapper's calls as a caller makes them.
 	/// </summary>
 	public class P2PTests
 	{

@@ -7,7 +7,7 @@ using zalvoZa;
 namespace Tests
 {
 	/// <summary>
-	/// VPN jobs 1 to 5 of shared/jobs.md. Each test has two VPN sessions named after it; the test
+	/// VPN start, search, connect, stop and adapter. Each test has two VPN sessions named after it; the test
 	/// class keeps their delegates and records their events.
 	/// </summary>
 	public class VPNTests : IDisposable
